@@ -1,0 +1,86 @@
+using System;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace OmniTool
+{
+    [HarmonyPatch(typeof(ObjectDB), "Awake")]
+    public static class ObjectDB_Awake
+    {
+        /// <summary>
+        /// Low priority runs this after other mods' postfixes on the same method, and any error is
+        /// only logged so ObjectDB setup still finishes.
+        /// </summary>
+        [HarmonyPriority(Priority.Low)]public static void Postfix(ObjectDB __instance)
+        { try { OmniToolPlugin.Register(__instance); } catch (Exception e) { OmniToolPlugin.Log.LogError(e); } }
+    }
+    /// <summary>
+    /// CopyOtherDB fills a database too, so the tool is registered there as well.
+    /// </summary>
+    [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
+    public static class ObjectDB_Copy
+    {
+        [HarmonyPriority(Priority.Low)]public static void Postfix(ObjectDB __instance)
+        { try { OmniToolPlugin.Register(__instance); } catch (Exception e) { OmniToolPlugin.Log.LogError(e); } }
+    }
+
+    // While the tool is held, a fresh press of attack, secondary attack or block triggers its actions.
+    [HarmonyPatch(typeof(Player), "SetControls")]
+    public static class Controls_Patch
+    {
+        private static bool _a, _s, _b; // what is currently held
+        public static void Prefix(Player __instance, bool attackHold, bool secondaryAttackHold, bool blockHold)
+        {
+            // Only the local player's input is tracked; other players would overwrite the held
+            // state.
+            if (__instance != Player.m_localPlayer) return;
+            bool edge1 = attackHold && !_a, edge2 = secondaryAttackHold && !_s, edge4 = blockHold && !_b;
+            // Held state is stored before the early returns, so a button already down when the
+            // overlay closes or the tool is drawn does not fire.
+            _a = attackHold; _s = secondaryAttackHold; _b = blockHold;
+            if (!(edge1 || edge2 || edge4) || OmniUI.Busy) return;
+            if (!OmniToolPlugin.Holding(__instance)) return;
+            try
+            {
+                // When several presses start in the same frame, secondary attack wins over attack,
+                // and attack over block.
+                if (edge2) OmniToolPlugin.ModeButton();
+                else if (edge1) OmniToolPlugin.Primary();
+                else OmniToolPlugin.Secondary();
+            }
+            catch (Exception ex) { OmniToolPlugin.Log.LogWarning("Omni Tool: " + ex); }
+        }
+    }
+
+    // While our own overlay blocks input, keep the cursor free and visible.
+    [HarmonyPatch(typeof(GameCamera), "UpdateMouseCapture")]
+    public static class Menu_Cursor
+    {
+        public static void Postfix()
+        {
+            if (OmniUI.Blocking) { ZCursor.LockState = CursorLockMode.None; ZCursor.Show(); }
+        }
+    }
+    // While our overlay is open the game's menu does not update.
+    [HarmonyPatch(typeof(Menu), "Update")]
+    public static class Menu_Esc
+    {
+        /// <summary>
+        /// Returning false skips Menu.Update entirely.
+        /// </summary>
+        public static bool Prefix() { return !OmniUI.Blocking; }
+    }
+    // ...and the player takes no input meanwhile.
+    [HarmonyPatch(typeof(PlayerController), "TakeInput")]
+    public static class Menu_PC_TakeInput
+    {
+        public static void Postfix(ref bool __result) { if (OmniUI.Blocking) __result = false; }
+    }
+    [HarmonyPatch(typeof(Player), "TakeInput")]
+    public static class Menu_Player_TakeInput
+    {
+        public static void Postfix(ref bool __result) { if (OmniUI.Blocking) __result = false; }
+    }
+}
