@@ -10,7 +10,7 @@ namespace OmniTool;
 internal static class OmniMenu
 {
     private static readonly Texture2D[] _icons = new Texture2D[5];
-    private static readonly string[] Names = { "Transfer", "Inventory Assistant", "Repair", "Destroy", "Build" };
+    internal static readonly string[] Names = { "Transfer", "Inventory Assistant", "Repair", "Destroy", "Build" };
 
     internal static bool Open;
     internal static float ClosedAt = -10f;
@@ -192,7 +192,7 @@ internal static class OmniMenu
         if (close && OmniToolPlugin.MenuCloseOnSelect.Value) Close();
     }
 
-    private static void Step(int dir)
+    internal static void Step(int dir)
     {
         Mode[] order = OmniToolPlugin.Order;
         int cur = System.Array.IndexOf(order, OmniToolPlugin.CurMode);

@@ -30,7 +30,7 @@ namespace OmniTool
     [HarmonyPatch(typeof(Player), "SetControls")]
     public static class Controls_Patch
     {
-        private static bool _a, _s, _b; // what is currently held
+        internal static bool _a, _s, _b; // what is currently held
         public static void Prefix(Player __instance, bool attackHold, bool secondaryAttackHold, bool blockHold)
         {
             // Only the local player's input is tracked; other players would overwrite the held
@@ -82,5 +82,14 @@ namespace OmniTool
     public static class Menu_Player_TakeInput
     {
         public static void Postfix(ref bool __result) { if (OmniUI.Blocking) __result = false; }
+    }
+    // With AutoApply on, the Assistant's rules run after each item the local player picks up, tool held or not.
+    [HarmonyPatch(typeof(Player), "Pickup")]
+    public static class Pickup_Assistant
+    {
+        public static void Postfix(Player __instance, bool __result)
+        {
+            if (__result && __instance == Player.m_localPlayer && OmniToolPlugin.AutoApply.Value) Assistant.Run(__instance, true);
+        }
     }
 }
