@@ -24,14 +24,10 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public class ConfigEntry<T>
-    {
-        public T Value { get; set; }
-        public string Description;
-    }
+    public class ConfigEntry<T> { public T Value { get; set; } }
     public class ConfigFile
     {
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => new() { Value = defaultValue, Description = description };
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => new() { Value = defaultValue };
     }
 }
 
