@@ -30,24 +30,24 @@ namespace OmniTool
     [HarmonyPatch(typeof(Player), "SetControls")]
     public static class Controls_Patch
     {
-        internal static bool _a, _s, _b; // what is currently held
+        internal static bool _attack, _secondary, _block; // what is currently held
         public static void Prefix(Player __instance, bool attackHold, bool secondaryAttackHold, bool blockHold)
         {
             // Only the local player's input is tracked; other players would overwrite the held
             // state.
             if (__instance != Player.m_localPlayer) return;
-            bool edge1 = attackHold && !_a, edge2 = secondaryAttackHold && !_s, edge4 = blockHold && !_b;
+            bool attack = attackHold && !_attack, secondary = secondaryAttackHold && !_secondary, block = blockHold && !_block;
             // Held state is stored before the early returns, so a button already down when the
             // overlay closes or the tool is drawn does not fire.
-            _a = attackHold; _s = secondaryAttackHold; _b = blockHold;
-            if (!(edge1 || edge2 || edge4) || OmniUI.Busy) return;
+            _attack = attackHold; _secondary = secondaryAttackHold; _block = blockHold;
+            if (!(attack || secondary || block) || OmniUI.Busy) return;
             if (!OmniToolPlugin.Holding(__instance)) return;
             try
             {
                 // When several presses start in the same frame, secondary attack wins over attack,
                 // and attack over block.
-                if (edge2) OmniToolPlugin.ModeButton();
-                else if (edge1) OmniToolPlugin.Primary();
+                if (secondary) OmniToolPlugin.ModeButton();
+                else if (attack) OmniToolPlugin.Primary();
                 else OmniToolPlugin.Secondary();
             }
             catch (Exception ex) { OmniToolPlugin.Log.LogWarning("Omni Tool: " + ex); }

@@ -54,7 +54,7 @@ public class OmniToolPlugin : BaseUnityPlugin
     private void Update()
     {
         // A middle press in Build mode (ModeButton) held long enough opens the menu; let go sooner, it was a tap.
-        if (_middleSince >= 0 && !Controls_Patch._s) _middleSince = -1;
+        if (_middleSince >= 0 && !Controls_Patch._secondary) _middleSince = -1;
         else if (_middleSince >= 0 && Time.unscaledTime - _middleSince >= HoldForMenu) { _middleSince = -1; OmniMenu.Show(); }
         OmniMenu.Update();
     }
