@@ -239,17 +239,17 @@ internal static class OmniMenu
         var show = OmniToolPlugin.Order.Select(m => (int)m).Where(Enabled).ToList();
 
         // mode list cards
-        const float listX = 372, listBot = 747, gap = 10;
-        // listX is the top edge of the list. The cards share the 375 art px down to listBot,
+        const float listTop = 372, listBot = 747, gap = 10;
+        // The cards share the 375 art px from listTop down to listBot,
         // capped at 118 each. With 5 cards that gives (375 - 40) / 5 = 67, and with 3 cards it
         // gives 118. cnt is at least 1, so no enabled modes never divides by zero.
         int cnt = Mathf.Max(1, show.Count);
-        float height = Mathf.Min(118f, (listBot - listX - gap * (cnt - 1)) / cnt);
+        float height = Mathf.Min(118f, (listBot - listTop - gap * (cnt - 1)) / cnt);
         int hover = -1;
         for (int idx = 0; idx < show.Count; idx++)
         {
             int m = show[idx];
-            float cy = listX + idx * (height + gap);
+            float cy = listTop + idx * (height + gap);
             Rect r = R(490, cy, 672, height);
             bool on = OmniToolPlugin.CurMode == (Mode)m;
             bool h = r.Contains(mp);
