@@ -57,14 +57,14 @@ namespace OmniTool
                 // The submesh count must be set before SetTriangles addresses each submesh index.
                 _mesh.subMeshCount = subs;
                 _colors = new Color[subs]; _names = new string[subs];
-                for (int s2 = 0; s2 < subs; s2++)
+                for (int sub = 0; sub < subs; sub++)
                 {
                     int nl = r.ReadInt32();
-                    _names[s2] = System.Text.Encoding.UTF8.GetString(r.ReadBytes(nl));
-                    _colors[s2] = new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                    _names[sub] = System.Text.Encoding.UTF8.GetString(r.ReadBytes(nl));
+                    _colors[sub] = new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     int ti = r.ReadInt32(); int[] t = new int[ti];
                     for (int i = 0; i < ti; i++) t[i] = r.ReadInt32();
-                    _mesh.SetTriangles(t, s2);
+                    _mesh.SetTriangles(t, sub);
                 }
                 _mesh.RecalculateBounds();
                 // The model's own bounds drive the fitting scale and centring in AddModel.
@@ -172,7 +172,7 @@ namespace OmniTool
             float[] size = { target.size.x, target.size.y, target.size.z };
             int[] ord = { 0, 1, 2 };
             // Axis indices by size, largest first: size (0.2, 1.0, 0.4) gives ord {1, 2, 0}.
-            System.Array.Sort(ord, (x, y) => size[y].CompareTo(size[x]));
+            Array.Sort(ord, (x, y) => size[y].CompareTo(size[x]));
             int haft = ord[0], edge = ord[1];
             Vector3 L = Vector3.zero, E = Vector3.zero;
             // +Y points toward the end lying farther from the part's origin: min -0.2, max 0.8
@@ -218,9 +218,9 @@ namespace OmniTool
             // Without numbers the pose is only reported.
             if (a.Length > k)
             {
-                rot.Value = new Vector3(f(k, rot.Value.x, a), f(k+1, rot.Value.y, a), f(k+2, rot.Value.z, a));
-                scale.Value = f(k+3, scale.Value, a);
-                off.Value = new Vector3(f(k+4, off.Value.x, a), f(k+5, off.Value.y, a), f(k+6, off.Value.z, a));
+                rot.Value = new Vector3(Arg(k, rot.Value.x, a), Arg(k+1, rot.Value.y, a), Arg(k+2, rot.Value.z, a));
+                scale.Value = Arg(k+3, scale.Value, a);
+                off.Value = new Vector3(Arg(k+4, off.Value.x, a), Arg(k+5, off.Value.y, a), Arg(k+6, off.Value.z, a));
                 ApplyAll();
             }
             return (drop ? "Ground" : "Held") + " pose: rotation " + rot.Value + ", scale " + scale.Value + ", offset " + off.Value;
@@ -229,6 +229,6 @@ namespace OmniTool
         /// A missing or unparsable argument keeps the current value, so "omnitool_pose ground 0 90
         /// 0" changes only the rotation; invariant culture means "0.5" parses in every locale.
         /// </summary>
-        private static float f(int k, float d, string[] a) { float v; return (k < a.Length && float.TryParse(a[k], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) ? v : d; }
+        private static float Arg(int k, float d, string[] a) { float v; return (k < a.Length && float.TryParse(a[k], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) ? v : d; }
     }
 }
